@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Собирает всё и запускает тесты.
+# Собирает всё и запускает тесты (окна сообщений — на виртуальном экране Xvfb).
 set -e
 cd "$(dirname "$0")"
 dotnet build ArbatBell.slnx
-dotnet test ArbatBell.slnx --no-build
+xvfb-run -a dotnet test ArbatBell.slnx --no-build

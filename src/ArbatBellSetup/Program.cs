@@ -1,0 +1,13 @@
+using System;
+
+namespace ArbatBellSetup
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Uninstaller.Run();
+        }
+    }
+}
