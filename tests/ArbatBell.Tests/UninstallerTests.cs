@@ -32,6 +32,7 @@ namespace ArbatBell.Tests
             try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey); } catch { }
             using (var k = Registry.CurrentUser.OpenSubKey(RunKey, true)) k.DeleteValue("ArbatBell", false);
             Directory.Delete(dir, true);
+            File.Delete(Path.Combine(Path.GetTempPath(), "arbatbell_uninstall.cmd"));
         }
 
         /// <summary>Выполняет run, нажимая в каждом окне сообщения кнопку по очереди; возвращает число окон.</summary>
