@@ -13,12 +13,15 @@ namespace LicenseServer
 {
     static class Program
     {
+        // Держим ссылку, иначе сборщик мусора может убрать таймер, и он не сработает.
+        static Timer stopTimer;
+
         static void Main()
         {
             var listener = new HttpListener();
             listener.Prefixes.Add("http://symelor.example:80/");
             listener.Start();
-            new Timer(_ => Environment.Exit(0), null, 30 * 60 * 1000, Timeout.Infinite);
+            stopTimer = new Timer(_ => Environment.Exit(0), null, 30 * 60 * 1000, Timeout.Infinite);
             Console.WriteLine("Заглушка сервера активации слушает http://symelor.example/");
             while (true)
             {
