@@ -77,14 +77,14 @@ namespace ArbatBellSetup
             }
             catch { }
 
-            // Must come after every other delete. The script removes the exe and the folder only
-            // after this process exits.
-            ScheduleSelfDelete(dir, removeAll);
-
             // The data path is shown only when data existed and was kept.
             MessageBox.Show("ArbatBell удалён."
                 + (removeAll || !hasData ? "" : "\r\nВаши расписания и мелодии оставлены в папке:\r\n" + dataDir),
                 "Удаление ArbatBell", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+            // Must come after every other delete and after the last message, as the script waits
+            // only about two seconds for this process to exit and release the exe.
+            ScheduleSelfDelete(dir, removeAll);
         }
 
         /// <summary>Запущенный exe удалить нельзя — удаляем его скриптом сразу после выхода.</summary>

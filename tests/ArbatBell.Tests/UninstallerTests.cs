@@ -15,10 +15,13 @@ namespace ArbatBell.Tests
         const string UninstallKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\ArbatBell";
         const string RunKey = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
         static readonly string[] ProgramFiles = { "ArbatBell.exe", "ArbatBell.exe.config", "README.txt", "Лицензия.txt" };
+        static readonly string Script = Path.Combine(Path.GetTempPath(), "arbatbell_uninstall.cmd");
         readonly string dir = Path.Combine(Path.GetTempPath(), "arbatbell_inst_" + Guid.NewGuid().ToString("N"));
+        bool scriptWhileBox;   // скрипт удаления уже был записан, когда показалось окно сообщения
 
         public UninstallerTests()
         {
+            File.Delete(Script);
             Directory.CreateDirectory(Path.Combine(dir, "data"));
             File.WriteAllText(Path.Combine(dir, "data", "schedule.txt"), "8:30");
             File.WriteAllText(Path.Combine(dir, "other.txt"), "чужой файл");
@@ -32,11 +35,11 @@ namespace ArbatBell.Tests
             try { Registry.CurrentUser.DeleteSubKeyTree(UninstallKey); } catch { }
             using (var k = Registry.CurrentUser.OpenSubKey(RunKey, true)) k.DeleteValue("ArbatBell", false);
             Directory.Delete(dir, true);
-            File.Delete(Path.Combine(Path.GetTempPath(), "arbatbell_uninstall.cmd"));
+            File.Delete(Script);
         }
 
         /// <summary>Выполняет run, нажимая в каждом окне сообщения кнопку по очереди; возвращает число окон.</summary>
-        static int Answering(Action run, params string[] buttons)
+        int Answering(Action run, params string[] buttons)
         {
             int shown = 0;
             Form last = null;
@@ -47,6 +50,7 @@ namespace ArbatBell.Tests
                     var box = Application.OpenForms.Cast<Form>().LastOrDefault();
                     if (box == null || box == last) return;
                     last = box;
+                    scriptWhileBox |= File.Exists(Script);
                     var b = box.Controls.OfType<Button>().FirstOrDefault(c => shown < buttons.Length && c.Text == buttons[shown]);
                     shown++;
                     if (b != null) b.PerformClick(); else box.Close();
@@ -68,6 +72,9 @@ namespace ArbatBell.Tests
             Assert.True(Exists("other.txt"));
             Assert.Null(Registry.CurrentUser.OpenSubKey(UninstallKey));
             using (var k = Registry.CurrentUser.OpenSubKey(RunKey)) Assert.Null(k.GetValue("ArbatBell"));
+            // Скрипт ждёт выхода только две секунды: он запускается после последнего окна.
+            Assert.False(scriptWhileBox);
+            Assert.True(File.Exists(Script));
         }
 
         [Fact]
