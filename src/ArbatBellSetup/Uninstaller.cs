@@ -17,9 +17,11 @@ namespace ArbatBellSetup
         /// </summary>
         public static void Run()
         {
-            // Falls back to the folder of this exe when no install location is recorded.
+            // Falls back to the folder of this exe when no install location is recorded; that folder
+            // may hold other files, so it is never removed whole.
             var dir = Setup.InstalledDir();
-            if (string.IsNullOrEmpty(dir))
+            bool recorded = !string.IsNullOrEmpty(dir);
+            if (!recorded)
                 dir = Path.GetDirectoryName(Application.ExecutablePath);
 
             // The default button is No, so a stray Enter keeps the program installed.
@@ -84,7 +86,7 @@ namespace ArbatBellSetup
 
             // Must come after every other delete and after the last message, as the script waits
             // only about two seconds for this process to exit and release the exe.
-            ScheduleSelfDelete(dir, removeAll);
+            ScheduleSelfDelete(dir, removeAll && recorded);
         }
 
         /// <summary>Запущенный exe удалить нельзя — удаляем его скриптом сразу после выхода.</summary>

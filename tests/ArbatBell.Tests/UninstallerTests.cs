@@ -94,6 +94,20 @@ namespace ArbatBell.Tests
             Assert.True(File.Exists(Path.Combine(dir, "data", "schedule.txt")));
         }
 
+        // Без записанной папки программы удаляется папка, где лежит сама программа удаления: целиком её не стирать.
+        [Fact]
+        public void UnrecordedFolderIsNotRemovedWhole()
+        {
+            Registry.CurrentUser.DeleteSubKeyTree(UninstallKey);
+            // Данные — только в %APPDATA%\ArbatBell, а его Mono берёт из XDG_CONFIG_HOME.
+            Directory.CreateDirectory(Path.Combine(dir, "ArbatBell"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dir);
+            try { Assert.Equal(3, Answering(Uninstaller.Run, "Yes", "Yes", "OK")); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); }
+            Assert.False(Exists("ArbatBell"));
+            Assert.DoesNotContain("rmdir /s", File.ReadAllText(Script));
+        }
+
         // sleep закрывается по просьбе; sh, не отвечающий на неё, завершается принудительно.
         [Theory]
         [InlineData("/bin/sleep", "60")]
