@@ -81,7 +81,7 @@ namespace ArbatBellSetup
 
             // The data path is shown only when data existed and was kept.
             MessageBox.Show("ArbatBell удалён."
-                + (removeAll || !hasData ? "" : "\r\nВаши расписания и мелодии оставлены в папке:\r\n" + dataDir),
+                + (removeAll || !hasData ? "" : "\r\nВаши расписания и мелодии оставлены в папке:\r\n" + (Directory.Exists(dataDir) ? dataDir : roaming)),
                 "Удаление ArbatBell", MessageBoxButtons.OK, MessageBoxIcon.Information);
 
             // Must come after every other delete and after the last message, as the script waits
