@@ -101,8 +101,8 @@ namespace ArbatBell
             }
             // Too few or too many symbols gives "", which callers treat as invalid.
             if (sb.Length != 16) return "";
-            string e = sb.ToString();
-            return e.Substring(0, 4) + "-" + e.Substring(4, 4) + "-" + e.Substring(8, 4) + "-" + e.Substring(12, 4);
+            string key = sb.ToString();
+            return key.Substring(0, 4) + "-" + key.Substring(4, 4) + "-" + key.Substring(8, 4) + "-" + key.Substring(12, 4);
         }
 
         /// <summary>Похоже ли сочетание символов на корректный ключ активации (без обращения к базе сервера).</summary>
@@ -131,8 +131,8 @@ namespace ArbatBell
             {
                 // Root of the drive holding the Windows system folder, e.g. "C:\".
                 string root = Path.GetPathRoot(Environment.SystemDirectory);
-                uint cl, fl;
-                GetVolumeInformation(root, new StringBuilder(261), 261, out serial, out cl, out fl, new StringBuilder(261), 261);
+                uint maxLen, flags;
+                GetVolumeInformation(root, new StringBuilder(261), 261, out serial, out maxLen, out flags, new StringBuilder(261), 261);
             }
             catch { }
             // Renaming the computer or reformatting that volume changes the id and invalidates
