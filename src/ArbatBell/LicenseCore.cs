@@ -313,11 +313,11 @@ namespace ArbatBell
                     int i = line.IndexOf('=');
                     if (i > 0) dict[line.Substring(0, i).Trim()] = line.Substring(i + 1).Trim();
                 }
-                string status;
+                string status, message;
                 // A reply without status counts as a failure, and the next server is tried.
                 if (!dict.TryGetValue("status", out status)) { lastError = "Неожиданный ответ сервера"; continue; }
                 result.Status = status;
-                result.Message = dict.TryGetValue("message", out status) ? status : "";
+                result.Message = dict.TryGetValue("message", out message) ? message : "";
                 string payload, sign;
                 // A licence in the reply is kept only if its signature and machine binding pass.
                 // Otherwise the result becomes error, whatever status said.
