@@ -44,7 +44,7 @@ namespace ArbatBellSetup
                 "Удалить также ваши расписания, мелодии и настройки?\r\n\r\n«Да» — удалить всё.\r\n«Нет» — оставить их (пригодятся, если установите программу снова).",
                 "Удаление ArbatBell", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
 
-            // Программные файлы программы
+            // Файлы программы
             string[] files = { "ArbatBell.exe", "ArbatBell.exe.config", "README.txt", "Лицензия.txt" };
             foreach (var f in files)
             {
